@@ -1,0 +1,445 @@
+using System;
+using System.Web;
+using System.Net.Security;
+using System.Data;
+using System.Data.Common;
+using System.Configuration;
+using System.Data.Sql;
+using System.Data.Odbc;
+using System.Data.SqlClient;
+using MySql.Data;
+using MySql.Data.MySqlClient;
+
+public class clsBaseDatos
+{
+    private static DbConnection conexionMySQL = new OdbcConnection();
+    private static MySqlConnection cxnMySQL = new MySqlConnection();
+    private static SqlConnection conexionMSSQL = new SqlConnection();
+
+     public static string cxnBD="";
+        
+    internal string mensaje; 
+    private string sNombreBD;
+    
+    public clsBaseDatos()
+    {
+        switch (ConfigurationSettings.AppSettings["DataBaseType"].ToString())
+        {
+            case "MySQL":
+                cxnBD = ConfigurationSettings.AppSettings["connStringMySQL"].ToString();
+                if (cxnBD.Substring(0,3).ToUpper() =="DSN")
+                    conexionMySQL.ConnectionString = ConfigurationSettings.AppSettings["connStringMySQL"].ToString();
+                else
+                    cxnMySQL.ConnectionString = ConfigurationSettings.AppSettings["connStringMySQL"].ToString();
+                break;
+            case "MSSQL":
+                conexionMSSQL.ConnectionString = ConfigurationSettings.AppSettings["connStringMSSQL"].ToString();
+                cxnBD = conexionMSSQL.ConnectionString;
+                break;
+        }
+    }
+
+    public void ConexionBD(string conexion)
+    {
+        string info = conexion;
+
+        conexionMySQL = null;
+        DbProviderFactory factory = null;
+        factory = DbProviderFactories.GetFactory("System.Data.Odbc");
+
+        conexionMySQL = factory.CreateConnection();
+        conexionMySQL.ConnectionString=info;
+        
+        try
+        {
+            conexionMySQL.Open();
+            sNombreBD = conexionMySQL.Database.ToString();
+            conexionMySQL.Close();
+
+        }
+        catch (Exception) 
+        {
+            conexionMySQL.Close();
+        }
+    }
+
+
+    public string TestConexion()
+    {
+        try
+        {
+            abreConexion();
+            cerrarConexion();
+           
+        }
+        catch (Exception)
+        {
+            return "N";
+        }
+        return "S";
+    }
+    
+    private void abreConexion()
+    {
+        switch (ConfigurationSettings.AppSettings["DataBaseType"].ToString())
+        {
+            case "MySQL":
+                conexionMySQL.Open();
+                while (conexionMySQL.State != ConnectionState.Open)
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+                break;
+            case "MSSQL":
+                conexionMSSQL.Open();
+                while (conexionMSSQL.State != ConnectionState.Open)
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+                break;
+        }
+    }
+
+
+    private void cerrarConexion()
+    {
+        switch (ConfigurationSettings.AppSettings["DataBaseType"].ToString())
+        {
+            case "MySQL":
+                conexionMySQL.Close();
+                while (conexionMySQL.State != ConnectionState.Closed)
+                {
+                    
+                    System.Threading.Thread.Sleep(500);
+                }
+                break;
+            case "MSSQL":
+                conexionMSSQL.Close();
+                while (conexionMSSQL.State != ConnectionState.Closed)
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+                break;
+        }
+    }
+
+
+    public bool ejecuta(string cadena)
+    {
+        mensaje = cadena;
+        DbCommand cObj = null;
+        Boolean reg;
+
+
+        reg = false;
+        
+        if (cadena.Length>0)
+        {
+
+            if (cxnBD.Substring(0, 4) == "Data")
+            {
+                reg=Guarda(cadena);
+            }
+            else
+            {
+                switch (ConfigurationSettings.AppSettings["DataBaseType"].ToString())
+                {
+                    case "MySQL":
+                        cObj = conexionMySQL.CreateCommand();
+                        break;
+                    case "MSSQL":
+                        cObj = conexionMSSQL.CreateCommand();
+                        break;
+                }
+                cObj.CommandText = cadena;
+                try
+                {
+                    abreConexion();
+                    cObj.ExecuteNonQuery();
+                    reg = true;
+                }
+                catch (Exception ex)
+                {
+                    mensaje = ex.Message + " --- " + ex.InnerException + " --- " + cadena;
+                    reg = false;
+                }
+                finally
+                {
+
+                    cerrarConexion();
+    
+                }
+            }
+
+        }
+
+        return reg;
+
+    }
+
+
+    public DataTable datatableBD (string sentencia)
+    {
+
+        DataTable regs;
+
+        if (cxnBD.Substring(0,4)=="Data")
+        {
+           regs = DatosDataTableMysql(sentencia);
+        }
+        else
+        {
+
+            mensaje = sentencia;
+            DbDataAdapter datosObj;
+            DbProviderFactory factory = null;
+            string sentencObj = "System.Data.";
+            switch (ConfigurationSettings.AppSettings["DataBaseType"].ToString())
+            {
+                case "MySQL":
+                    sentencObj += "Odbc";
+                    break;
+                case "MSSQL":
+                    sentencObj += "SqlClient";
+                    break;
+            }
+            factory = DbProviderFactories.GetFactory(sentencObj);
+
+            DbCommand cObj=null;
+            cObj = factory.CreateCommand();
+            cObj.CommandText = sentencia;
+
+            switch (ConfigurationSettings.AppSettings["DataBaseType"].ToString())
+            {
+                case "MySQL":
+                    cObj.Connection = conexionMySQL;
+                    break;
+                case "MSSQL":
+                    cObj.Connection = conexionMSSQL;
+                    break;
+            }
+			
+            datosObj = factory.CreateDataAdapter();
+            datosObj.SelectCommand = cObj;
+
+            regs = new DataTable();
+            datosObj.Fill(regs);
+
+		}
+ 
+        return regs;
+    }
+
+
+    public string stringValor(string sentencia)
+    {
+        string regs="";
+ 
+        if (cxnBD.Substring(0,4)=="Data")
+        {
+             regs = stringMy(sentencia);
+        }
+        else
+        {
+
+            mensaje = sentencia;
+
+            DbCommand cObj = null;
+            switch (ConfigurationSettings.AppSettings["DataBaseType"].ToString())
+            {
+                case "MySQL":
+                    cObj = conexionMySQL.CreateCommand();
+                    break;
+                case "MSSQL":
+                    cObj = conexionMSSQL.CreateCommand();
+                    break;
+            }
+            cObj.CommandText = sentencia;
+
+            try
+            {
+                abreConexion();
+                DbDataReader datosObj = cObj.ExecuteReader();
+
+                while (datosObj.Read())
+                {
+
+                    regs = datosObj.GetValue(0).ToString();
+
+                }
+            }
+            catch (Exception)
+            {
+
+                regs = "";
+            }
+            finally
+            {
+
+                cerrarConexion();
+            }
+		}
+        return regs;
+    }
+
+
+
+    private DataTable DatosDataTableMysql(string sentencia)
+    {
+
+        DataTable regs = new DataTable();
+        try
+        {
+            using (MySqlConnection dConexion = new MySqlConnection(cxnMySQL.ConnectionString))
+            {
+
+               if (dConexion.State == ConnectionState.Closed)
+               {
+                  dConexion.Open();
+                  while (dConexion.State != ConnectionState.Open)
+                  {
+                      System.Threading.Thread.Sleep(500);
+                  }
+               }
+
+               MySqlCommand cObj = new MySqlCommand(sentencia, dConexion);
+
+               cObj.CommandType = CommandType.Text;
+               cObj.CommandTimeout = 0;
+
+               MySqlDataReader datosObj = cObj.ExecuteReader();
+
+               regs.Load(datosObj);
+              
+               if (dConexion.State == ConnectionState.Open)
+               {
+                   dConexion.Close();
+
+                   while (dConexion.State != ConnectionState.Closed)
+                   {
+
+                       System.Threading.Thread.Sleep(500);
+                   }
+
+                }
+
+               dConexion.Dispose();
+
+            }
+        }
+        catch (Exception)
+        {
+        }
+
+            return regs;
+
+    }
+
+    private string stringMy(string sentencia)
+    {
+
+        string regs = "";
+        try
+        {
+            using (MySqlConnection dConexion = new MySqlConnection(cxnMySQL.ConnectionString))
+            {
+
+                if (dConexion.State == ConnectionState.Closed)
+                {
+                    dConexion.Open();
+                    while (dConexion.State != ConnectionState.Open)
+                    {
+                        System.Threading.Thread.Sleep(500);
+                    }
+                }
+
+                MySqlCommand cObj = new MySqlCommand(sentencia, dConexion);
+
+                cObj.CommandType = CommandType.Text;
+                cObj.CommandTimeout = 0;
+
+                MySqlDataReader datosObj = cObj.ExecuteReader();
+
+                while (datosObj.Read())
+                {
+                    regs = datosObj.GetValue(0).ToString();
+                }
+
+                if (dConexion.State == ConnectionState.Open)
+                {
+                    dConexion.Close();
+
+                    while (dConexion.State != ConnectionState.Closed)
+                    {
+
+                        System.Threading.Thread.Sleep(500);
+                    }
+
+                }
+
+                dConexion.Dispose();
+
+            }
+        }
+        catch (Exception)
+        {
+        }
+
+            return regs;
+       
+
+    }
+
+
+    private Boolean Guarda(string sentencia)
+    {
+
+        Boolean reg = false;
+        try
+        {
+            DataTable regs = new DataTable();
+            using (MySqlConnection dConexion = new MySqlConnection(cxnMySQL.ConnectionString))
+            {
+                if (dConexion.State == ConnectionState.Closed)
+                {
+                    dConexion.Open();
+                    while (dConexion.State != ConnectionState.Open)
+                    {
+                        System.Threading.Thread.Sleep(500);
+                    }
+                }
+
+                MySqlCommand cObj = new MySqlCommand(sentencia, dConexion);
+                
+                cObj.CommandType = CommandType.Text;
+
+                cObj.ExecuteReader();
+
+                if (dConexion.State == ConnectionState.Open)
+                    {
+                        dConexion.Close();
+
+                        while (dConexion.State != ConnectionState.Closed)
+                        {
+
+                            System.Threading.Thread.Sleep(500);
+                        }
+                    }
+
+                    MySqlConnection.ClearPool(dConexion);
+            }
+
+            reg = true;
+
+        }
+        catch (Exception)
+        {
+            reg = false;
+        }
+
+         return reg;
+
+    }
+
+    
+}

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Security.AccessControl; 
 using System.Data;
 using MySql.Data.MySqlClient;
-using clsClases;
+using static clsClases;
 using System.ServiceModel;
 using Newtonsoft.Json;
 using PS_ControlPrecios;
@@ -13,6 +13,9 @@ using System.Drawing;
 
 public partial class VerificaArticulo : IVerificaArticulo
 {
+    // Imagen por defecto: un PNG en blanco de 1x1 en base64.
+    public const string imgDefaule = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==";
+
     public string TestConexion()
     {
         clsBaseDatos clsBase = new clsBaseDatos();

@@ -66,25 +66,24 @@ public partial class VerificaArticulo : IVerificaArticulo
         int Valida = 0;
         DataTable dtArticulo = new DataTable();
         DataTable dtCodBarras = new DataTable();
-        string codSeguro = EscaparSql(cod_art);
 
         try
         {
-            dtCodBarras = clsBase.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD_BARRAS = '" + codSeguro + "'");
+            dtCodBarras = clsBase.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD_BARRAS = @valor", cod_art);
             if (dtCodBarras.Rows.Count > 0)
             {
                 Art = dtCodBarras.Rows[0]["COD1_ART"].ToString();
-                dtArticulo = clsBase.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + EscaparSql(Art) + "'");
+                dtArticulo = clsBase.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = @valor", Art);
             }
             else
             {
-                dtArticulo = clsBase.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + codSeguro + "'");
+                dtArticulo = clsBase.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = @valor", cod_art);
                 if (dtArticulo.Rows.Count == 0)
                 {
-                    Art = clsBase.stringValor("SELECT COD_ART FROM tblCodArticuloExtra WHERe CODART_EXTRA = '" + codSeguro + "';");
+                    Art = clsBase.stringValor("SELECT COD_ART FROM tblCodArticuloExtra WHERe CODART_EXTRA = @valor;", cod_art);
                     if (Art.Length > 0)
                     {
-                        dtArticulo = clsBase.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = '" + EscaparSql(Art) + "'");
+                        dtArticulo = clsBase.datatableBD("SELECT * FROM tblCatArticulos WHERE COD1_ART = @valor", Art);
                     }
                 }
             }
@@ -120,7 +119,7 @@ public partial class VerificaArticulo : IVerificaArticulo
                             clsArt.pn = dpP.PrecioAntesDeOferta.ToString();
                             clsArt.mes_ofr = dpP.OfertaAplicada;
                             DataTable dtOfertas = new DataTable();
-                            dtOfertas = clsBase.datatableBD("SELECT DES_OFR, CONVERT(VARCHAR(10), FEC_INI, 103) as inicio, CONVERT(VARCHAR(10), FEC_FIN, 103) as fin FROM tblOfertas WHERE CVE_OFR = '" + EscaparSql(dpP.OfertaAplicada) + "';");
+                            dtOfertas = clsBase.datatableBD("SELECT DES_OFR, CONVERT(VARCHAR(10), FEC_INI, 103) as inicio, CONVERT(VARCHAR(10), FEC_FIN, 103) as fin FROM tblOfertas WHERE CVE_OFR = @valor;", dpP.OfertaAplicada);
                             if (dtOfertas.Rows.Count > 0)
                             {
                                 clsArt.mes_ofr = "Oferta: " + dtOfertas.Rows[0]["DES_OFR"].ToString() + Environment.NewLine + "Vigencia: del " + dtOfertas.Rows[0]["inicio"].ToString() + "  al " + dtOfertas.Rows[0]["fin"].ToString();
@@ -141,8 +140,8 @@ public partial class VerificaArticulo : IVerificaArticulo
                     }
                     else
                     {
-                        dtCodBarras = clsBase.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD1_ART = '" + EscaparSql(dtRow["COD1_ART"].ToString()) + "' AND EQV_UND=1;");
-                        dpP.DevuelvePrecio(clsBaseDatos.cxnBD, ref Mensaje, dtRow["COD1_ART"].ToString(), 1, dtCodBarras.Rows[0]["COD_UND"].ToString(), 1, 0, false, true);
+                        dtCodBarras = clsBase.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD1_ART = @valor AND EQV_UND=1;", dtRow["COD1_ART"].ToString());
+                        dpP.DevuelvePrecio(clsBaseDatos.cxnBD, ref Mensaje, dtRow["COD1_ART"].ToString(), 1, dtCodBarras.Rows.Count > 0 ? dtCodBarras.Rows[0]["COD_UND"].ToString() : "", 1, 0, false, true);
                         if (dpP.ArticuloEstaOfertado)
                         {
                             clsArt.sts_oferta = 1;
@@ -150,7 +149,7 @@ public partial class VerificaArticulo : IVerificaArticulo
                             clsArt.pn = dpP.PrecioAntesDeOferta.ToString();
                             clsArt.mes_ofr = dpP.OfertaAplicada;
                             DataTable dtOfertas = new DataTable();
-                            dtOfertas = clsBase.datatableBD("SELECT DES_OFR, CONVERT(VARCHAR(10), FEC_INI, 103) as inicio, CONVERT(VARCHAR(10), FEC_FIN, 103) as fin FROM tblOfertas WHERE CVE_OFR = '" + EscaparSql(dpP.OfertaAplicada) + "';");
+                            dtOfertas = clsBase.datatableBD("SELECT DES_OFR, CONVERT(VARCHAR(10), FEC_INI, 103) as inicio, CONVERT(VARCHAR(10), FEC_FIN, 103) as fin FROM tblOfertas WHERE CVE_OFR = @valor;", dpP.OfertaAplicada);
                             if (dtOfertas.Rows.Count > 0)
                             {
                                 clsArt.mes_ofr = "Oferta: " + dtOfertas.Rows[0]["DES_OFR"].ToString() + Environment.NewLine + "Vigencia: del " + dtOfertas.Rows[0]["inicio"].ToString() + "  al " + dtOfertas.Rows[0]["fin"].ToString();
@@ -167,7 +166,7 @@ public partial class VerificaArticulo : IVerificaArticulo
                             clsArt.pn = dpP.PrecioConImpuestos.ToString();
                             clsArt.mes_ofr = "";
                         }
-                        clsBase.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD1_ART = '" + EscaparSql(dtRow["COD1_ART"].ToString()) + "' AND EQV_UND=1;");
+                        clsBase.datatableBD("SELECT * FROM tblUndCosPreArt WHERE COD1_ART = @valor AND EQV_UND=1;", dtRow["COD1_ART"].ToString());
                         clsArt.unidad = dpP.UnidadActual;
                     }
                     clsArt.cantidad = dtRow["EXI_ACT"].ToString();
@@ -181,6 +180,7 @@ public partial class VerificaArticulo : IVerificaArticulo
                         {
                             img = System.Drawing.Image.FromFile(dtRow["ARCHIVO"].ToString());
                             imageBytes = ConverterDemo(img);
+                            img.Dispose();
                             clsArt.imagen = Convert.ToBase64String(imageBytes);
                         }
                         else
@@ -235,14 +235,5 @@ public partial class VerificaArticulo : IVerificaArticulo
         ImageConverter converter = new ImageConverter();
         byte[] data = (byte[])converter.ConvertTo(x, typeof(byte[]));
         return data;
-    }
-
-    private static string EscaparSql(string valor)
-    {
-        if (valor == null)
-        {
-            return valor;
-        }
-        return valor.Replace("'", "''");
     }
 }

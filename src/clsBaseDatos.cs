@@ -12,9 +12,9 @@ using MySql.Data.MySqlClient;
 
 public class clsBaseDatos
 {
-    private static DbConnection conexionMySQL = new OdbcConnection();
-    private static MySqlConnection cxnMySQL = new MySqlConnection();
-    private static SqlConnection conexionMSSQL = new SqlConnection();
+    private DbConnection conexionMySQL = new OdbcConnection();
+    private MySqlConnection cxnMySQL = new MySqlConnection();
+    private SqlConnection conexionMSSQL = new SqlConnection();
 
      public static string cxnBD="";
         
@@ -136,7 +136,7 @@ public class clsBaseDatos
         if (cadena.Length>0)
         {
 
-            if (cxnBD.Substring(0, 4) == "Data")
+            if (cxnMySQL.ConnectionString.Length > 0)
             {
                 reg=Guarda(cadena);
             }
@@ -178,14 +178,14 @@ public class clsBaseDatos
     }
 
 
-    public DataTable datatableBD (string sentencia)
+    public DataTable datatableBD (string sentencia, string valor = null)
     {
 
         DataTable regs;
 
-        if (cxnBD.Substring(0,4)=="Data")
+        if (cxnMySQL.ConnectionString.Length > 0)
         {
-           regs = DatosDataTableMysql(sentencia);
+           regs = DatosDataTableMysql(sentencia, valor);
         }
         else
         {
@@ -208,6 +208,7 @@ public class clsBaseDatos
             DbCommand cObj=null;
             cObj = factory.CreateCommand();
             cObj.CommandText = sentencia;
+            agregaValor(cObj, valor);
 
             switch (ConfigurationSettings.AppSettings["DataBaseType"].ToString())
             {
@@ -231,13 +232,13 @@ public class clsBaseDatos
     }
 
 
-    public string stringValor(string sentencia)
+    public string stringValor(string sentencia, string valor = null)
     {
         string regs="";
  
-        if (cxnBD.Substring(0,4)=="Data")
+        if (cxnMySQL.ConnectionString.Length > 0)
         {
-             regs = stringMy(sentencia);
+             regs = stringMy(sentencia, valor);
         }
         else
         {
@@ -255,6 +256,7 @@ public class clsBaseDatos
                     break;
             }
             cObj.CommandText = sentencia;
+            agregaValor(cObj, valor);
 
             try
             {
@@ -284,7 +286,7 @@ public class clsBaseDatos
 
 
 
-    private DataTable DatosDataTableMysql(string sentencia)
+    private DataTable DatosDataTableMysql(string sentencia, string valor)
     {
 
         DataTable regs = new DataTable();
@@ -303,6 +305,7 @@ public class clsBaseDatos
                }
 
                MySqlCommand cObj = new MySqlCommand(sentencia, dConexion);
+               agregaValor(cObj, valor);
 
                cObj.CommandType = CommandType.Text;
                cObj.CommandTimeout = 0;
@@ -335,7 +338,7 @@ public class clsBaseDatos
 
     }
 
-    private string stringMy(string sentencia)
+    private string stringMy(string sentencia, string valor)
     {
 
         string regs = "";
@@ -354,6 +357,7 @@ public class clsBaseDatos
                 }
 
                 MySqlCommand cObj = new MySqlCommand(sentencia, dConexion);
+                agregaValor(cObj, valor);
 
                 cObj.CommandType = CommandType.Text;
                 cObj.CommandTimeout = 0;
@@ -388,6 +392,23 @@ public class clsBaseDatos
             return regs;
        
 
+    }
+
+
+    // Pasa el valor de la sentencia como parámetro @valor (? en ODBC, que no admite nombres).
+    private static void agregaValor(DbCommand cObj, string valor)
+    {
+        if (valor != null)
+        {
+            if (cObj is OdbcCommand)
+            {
+                cObj.CommandText = cObj.CommandText.Replace("@valor", "?");
+            }
+            DbParameter pObj = cObj.CreateParameter();
+            pObj.ParameterName = "@valor";
+            pObj.Value = valor;
+            cObj.Parameters.Add(pObj);
+        }
     }
 
 

@@ -73,6 +73,13 @@ public class PruebasVerificaArticulo
             Assert.Equal("11.60", (string)respuesta["Articulo"]["pn"]);
         }
 
+        Ejecuta("INSERT INTO tblCatArticulos VALUES (@p0, @p1, 3, NULL, NULL, 0), (@p2, @p3, 4, NULL, NULL, 0)", "CAJA\\01", "Caja", "B1", "Sin unidad base");
+        Ejecuta("INSERT INTO tblUndCosPreArt VALUES (@p0, @p1, @p2, 12, 50)", "B1", "CJA", "7501000000035");
+        Assert.Equal("Caja", (string)Consulta("CAJA\\01")["Articulo"]["desc"]);
+        respuesta = Consulta("B1");
+        Assert.Equal(0, (int)respuesta["Estatus"]);
+        Assert.Equal("Sin unidad base", (string)respuesta["Articulo"]["desc"]);
+
         respuesta = Consulta("NO-EXISTE");
         Assert.Equal(2, (int)respuesta["Estatus"]);
         Assert.Equal("Artículo no encontrado.", (string)respuesta["Mensaje"]);

@@ -14,7 +14,7 @@ using System.Drawing;
 public partial class VerificaArticulo : IVerificaArticulo
 {
     // Imagen por defecto: un PNG en blanco de 1x1 en base64.
-    public const string imgDefaule = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==";
+    public const string imgDefault = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAAAAAA6fptVAAAACklEQVR4nGP4DwABAQEAsTj2FAAAAABJRU5ErkJggg==";
 
     public string TestConexion()
     {
@@ -202,19 +202,19 @@ public partial class VerificaArticulo : IVerificaArticulo
                                     }
                                     else
                                     {
-                                        clsArt.imagen = imgDefaule;
+                                        clsArt.imagen = imgDefault;
                                     }                                    
                                 }
                             }
                             else
                             {
-                                clsArt.imagen = imgDefaule;
+                                clsArt.imagen = imgDefault;
                             }
                         }
                     }
                     catch (Exception)
                     {
-                        clsArt.imagen = imgDefaule;
+                        clsArt.imagen = imgDefault;
                     }
                     #endregion
                 }

@@ -110,7 +110,7 @@ public class PruebasVerificaArticulo
         }
 
         Ejecuta("UPDATE tblCatArticulos SET ARCHIVO = @p0", "/no/existe.png");
-        Assert.Equal(VerificaArticulo.imgDefaule, (string)Consulta("A1")["Articulo"]["imagen"]);
+        Assert.Equal(VerificaArticulo.imgDefault, (string)Consulta("A1")["Articulo"]["imagen"]);
 
         Ejecuta("UPDATE tblCatArticulos SET ARCHIVO = NULL, IMGBIT_ART = @p0", "QVJUSUNVTE8=");
         Assert.Equal("QVJUSUNVTE8=", (string)Consulta("A1")["Articulo"]["imagen"]);

@@ -179,7 +179,7 @@ public partial class VerificaArticulo : IVerificaArticulo
                         if (dtRow["ARCHIVO"].ToString().Length > 0)
                         {
                             img = System.Drawing.Image.FromFile(dtRow["ARCHIVO"].ToString());
-                            imageBytes = ConverterDemo(img);
+                            imageBytes = ImagenABytes(img);
                             img.Dispose();
                             clsArt.imagen = Convert.ToBase64String(imageBytes);
                         }
@@ -230,10 +230,10 @@ public partial class VerificaArticulo : IVerificaArticulo
         return json;
     }
 
-    private byte[] ConverterDemo(Image x)
+    private byte[] ImagenABytes(Image imagen)
     {
         ImageConverter converter = new ImageConverter();
-        byte[] data = (byte[])converter.ConvertTo(x, typeof(byte[]));
+        byte[] data = (byte[])converter.ConvertTo(imagen, typeof(byte[]));
         return data;
     }
 }

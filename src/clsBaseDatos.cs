@@ -193,17 +193,17 @@ public class clsBaseDatos
             mensaje = sentencia;
             DbDataAdapter datosObj;
             DbProviderFactory factory = null;
-            string sentencObj = "System.Data.";
+            string proveedor = "System.Data.";
             switch (ConfigurationSettings.AppSettings["DataBaseType"].ToString())
             {
                 case "MySQL":
-                    sentencObj += "Odbc";
+                    proveedor += "Odbc";
                     break;
                 case "MSSQL":
-                    sentencObj += "SqlClient";
+                    proveedor += "SqlClient";
                     break;
             }
-            factory = DbProviderFactories.GetFactory(sentencObj);
+            factory = DbProviderFactories.GetFactory(proveedor);
 
             DbCommand cObj=null;
             cObj = factory.CreateCommand();

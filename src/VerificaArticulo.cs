@@ -20,7 +20,6 @@ public partial class VerificaArticulo : IVerificaArticulo
     {
         clsBaseDatos clsBase = new clsBaseDatos();
         DataTable dtValida = new DataTable();
-        clsLista Lista = new clsLista();
         string json = "";
         string Mensaje = "";
         int Valida = 0;
@@ -118,8 +117,7 @@ public partial class VerificaArticulo : IVerificaArticulo
                             clsArt.po = dpP.PrecioConImpuestos.ToString();
                             clsArt.pn = dpP.PrecioAntesDeOferta.ToString();
                             clsArt.mes_ofr = dpP.OfertaAplicada;
-                            DataTable dtOfertas = new DataTable();
-                            dtOfertas = clsBase.datatableBD("SELECT DES_OFR, CONVERT(VARCHAR(10), FEC_INI, 103) as inicio, CONVERT(VARCHAR(10), FEC_FIN, 103) as fin FROM tblOfertas WHERE CVE_OFR = @valor;", dpP.OfertaAplicada);
+                            DataTable dtOfertas = clsBase.datatableBD("SELECT DES_OFR, CONVERT(VARCHAR(10), FEC_INI, 103) as inicio, CONVERT(VARCHAR(10), FEC_FIN, 103) as fin FROM tblOfertas WHERE CVE_OFR = @valor;", dpP.OfertaAplicada);
                             if (dtOfertas.Rows.Count > 0)
                             {
                                 clsArt.mes_ofr = "Oferta: " + dtOfertas.Rows[0]["DES_OFR"].ToString() + Environment.NewLine + "Vigencia: del " + dtOfertas.Rows[0]["inicio"].ToString() + "  al " + dtOfertas.Rows[0]["fin"].ToString();
@@ -148,8 +146,7 @@ public partial class VerificaArticulo : IVerificaArticulo
                             clsArt.po = dpP.PrecioConImpuestos.ToString();
                             clsArt.pn = dpP.PrecioAntesDeOferta.ToString();
                             clsArt.mes_ofr = dpP.OfertaAplicada;
-                            DataTable dtOfertas = new DataTable();
-                            dtOfertas = clsBase.datatableBD("SELECT DES_OFR, CONVERT(VARCHAR(10), FEC_INI, 103) as inicio, CONVERT(VARCHAR(10), FEC_FIN, 103) as fin FROM tblOfertas WHERE CVE_OFR = @valor;", dpP.OfertaAplicada);
+                            DataTable dtOfertas = clsBase.datatableBD("SELECT DES_OFR, CONVERT(VARCHAR(10), FEC_INI, 103) as inicio, CONVERT(VARCHAR(10), FEC_FIN, 103) as fin FROM tblOfertas WHERE CVE_OFR = @valor;", dpP.OfertaAplicada);
                             if (dtOfertas.Rows.Count > 0)
                             {
                                 clsArt.mes_ofr = "Oferta: " + dtOfertas.Rows[0]["DES_OFR"].ToString() + Environment.NewLine + "Vigencia: del " + dtOfertas.Rows[0]["inicio"].ToString() + "  al " + dtOfertas.Rows[0]["fin"].ToString();
@@ -194,8 +191,7 @@ public partial class VerificaArticulo : IVerificaArticulo
                                 }
                                 else
                                 {
-                                    string cmnd = "SELECT IMGBIT_EMPRESA FROM tblempresa WHERE COD_EMPRESA=1;";
-                                    string ImgBit = clsBase.stringValor(cmnd);
+                                    string ImgBit = clsBase.stringValor("SELECT IMGBIT_EMPRESA FROM tblempresa WHERE COD_EMPRESA=1;");
                                     if (ImgBit.Length > 0)
                                     {
                                         clsArt.imagen = ImgBit;
@@ -233,7 +229,6 @@ public partial class VerificaArticulo : IVerificaArticulo
     private byte[] ImagenABytes(Image imagen)
     {
         ImageConverter converter = new ImageConverter();
-        byte[] data = (byte[])converter.ConvertTo(imagen, typeof(byte[]));
-        return data;
+        return (byte[])converter.ConvertTo(imagen, typeof(byte[]));
     }
 }

@@ -41,14 +41,12 @@ public class clsBaseDatos
 
     public void ConexionBD(string conexion)
     {
-        string info = conexion;
-
         conexionMySQL = null;
         DbProviderFactory factory = null;
         factory = DbProviderFactories.GetFactory("System.Data.Odbc");
 
         conexionMySQL = factory.CreateConnection();
-        conexionMySQL.ConnectionString=info;
+        conexionMySQL.ConnectionString=conexion;
         
         try
         {
@@ -418,7 +416,6 @@ public class clsBaseDatos
         Boolean reg = false;
         try
         {
-            DataTable regs = new DataTable();
             using (MySqlConnection dConexion = new MySqlConnection(cxnMySQL.ConnectionString))
             {
                 if (dConexion.State == ConnectionState.Closed)

@@ -5,7 +5,6 @@ using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 
 
-// Interface
 [ServiceContract]
 public interface IVerificaArticulo
 {
